@@ -38,7 +38,7 @@ namespace InventorKI.AddIn.Core
             // SendAsync loop.
             _http = new HttpClient
             {
-                BaseAddress = new Uri("https://api.anthropic.com/"),
+                BaseAddress = new Uri(string.IsNullOrWhiteSpace(settings.BaseUrl) ? "https://api.anthropic.com/" : settings.BaseUrl.TrimEnd('/') + "/"),
                 Timeout = TimeSpan.FromMinutes(10)
             };
             // The version header is set once on the client. The API key is added per request
@@ -952,7 +952,7 @@ GEDAECHTNIS:
 
         /// <summary>
         /// Each view produces either an error text, a missing-file text, or a label followed by a
-        /// PNG image. An entry with neither "error" nor "path" produces nothing.
+        /// PNG image. An entry with neither "error" nor "screenshot_path" produces nothing.
         /// </summary>
         private static object BuildImageResultContent(object toolResult)
         {
@@ -962,7 +962,7 @@ GEDAECHTNIS:
                 var json = JsonSerializer.Serialize(toolResult);
                 using var doc = JsonDocument.Parse(json);
                 var root = doc.RootElement;
-                if (root.TryGetProperty("images", out var images) && images.ValueKind == JsonValueKind.Array)
+                if (root.TryGetProperty("screenshots", out var images) && images.ValueKind == JsonValueKind.Array)
                 {
                     foreach (var img in images.EnumerateArray())
                     {
@@ -972,7 +972,7 @@ GEDAECHTNIS:
                             parts.Add(new { type = "text", text = $"Ansicht '{view}': Fehler - {err.GetString()}" });
                             continue;
                         }
-                        if (img.TryGetProperty("path", out var pathEl))
+                        if (img.TryGetProperty("screenshot_path", out var pathEl))
                         {
                             var path = pathEl.GetString();
                             if (!File.Exists(path))
