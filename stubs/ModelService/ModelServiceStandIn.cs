@@ -183,9 +183,10 @@ namespace InventorKI.StandIns
             var messages = req["messages"]!.AsArray();
             var names = messages.SelectMany(m => m!["tool_calls"] as JsonArray ?? new JsonArray())
                 .ToDictionary(c => (string)c!["id"]!, c => (string)c!["function"]!["name"]!);
-            var results = new List<(string, string)>();
-            for (int i = messages.Count - 1; i >= 0 && (string?)messages[i]!["role"] == "tool"; i--)
-                results.Insert(0, (names.GetValueOrDefault((string)messages[i]!["tool_call_id"]!, "?"), Text(messages[i]!["content"], p => (string?)p["text"])));
+            // Tool results are the tool messages after the last assistant turn (pictures may follow them).
+            var results = messages.Skip(messages.Select((m, i) => (m, i)).LastOrDefault(x => (string?)x.m!["role"] == "assistant").i)
+                .Where(m => (string?)m!["role"] == "tool")
+                .Select(m => (names.GetValueOrDefault((string)m!["tool_call_id"]!, "?"), Text(m["content"], p => (string?)p["text"]))).ToList();
             var lastUser = messages.LastOrDefault(m => (string?)m!["role"] == "user");
             var content = lastUser?["content"];
             var reply = Compute(tools, results, Text(content, p => (string?)p["type"] == "text" ? (string?)p["text"] : null), Images(content, "image_url"));
