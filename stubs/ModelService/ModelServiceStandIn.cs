@@ -125,7 +125,8 @@ namespace InventorKI.StandIns
         {
             var tools = (req["tools"] as JsonArray ?? new JsonArray()).Select(t => (string?)t?["name"]).Where(n => n != null && n != "web_search").Select(n => n!).ToList();
             var messages = req["messages"]!.AsArray();
-            var last = messages[^1]!;
+            // The newest user turn; the API also allows system turns after it.
+            var last = messages.Last(m => (string?)m!["role"] == "user")!;
             var content = last["content"];
             var results = new List<(string, string)>();
             if (content is JsonArray blocks)

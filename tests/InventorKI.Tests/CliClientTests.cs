@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using InventorKI.AddIn.Core;
+using InventorKI.StandIns;
+using Xunit;
+
+namespace InventorKI.Tests
+{
+    /// <summary>
+    /// The Claude Code and Codex CLIs (installed into .tools by .ci/run and the README) through the
+    /// factory against the model-service stand-in.
+    /// </summary>
+    public class CliClientTests
+    {
+        static CliClientTests()
+        {
+            var bin = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../.tools/node_modules/.bin"));
+            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            // The CLIs keep their sessions in these folders; tests give them private ones.
+            Environment.SetEnvironmentVariable("CLAUDE_CONFIG_DIR", TestEnvironment.TempDir());
+            Environment.SetEnvironmentVariable("CODEX_HOME", TestEnvironment.TempDir());
+        }
+
+        private static (IChatClient Client, Inventor.Application App) NewClient(string modelId, string baseUrl)
+        {
+            var settings = new Settings { Model = modelId, Provider = ModelRegistry.FindById(modelId).Provider, BaseUrl = baseUrl };
+            settings.CurrentApiKey = "test-key";
+            var (app, tools) = TestEnvironment.NewPart(settings);
+            return (ChatClientFactory.Create(settings, tools), app);
+        }
+
+        private static async Task<(List<ChatMessage> History, List<ReceivedRequest> Requests)> Send(IChatClient client, string text)
+        {
+            int before = ModelServiceStandIn.Requests.Count;
+            var history = new List<ChatMessage> { new ChatMessage { Role = "user", Text = text } };
+            await client.SendAsync(history);
+            return (history, ModelServiceStandIn.Requests.Skip(before).ToList());
+        }
+
+        [Fact]
+        public async Task ClaudeCode_ToolRoundThenResumeThenReset()
+        {
+            var (client, app) = NewClient("claude-code", TestEnvironment.ServerUrl);
+            var calls = new List<string>();
+            client.OnToolCall += (name, _) => calls.Add(name);
+            client.Permissions.AskUser = _ => Task.FromResult(PermissionDecision.AllowedOnce);
+            using var disposable = client as IDisposable;
+
+            var (history, requests) = await Send(client, "tool set_iproperty {\"prop_set_name\":\"Design Tracking Properties\",\"prop_name\":\"Part Number\",\"value\":\"CC-1\"}");
+            Assert.Equal(new[] { "set_iproperty" }, calls);
+            Assert.Equal("CC-1", ((Inventor.PartDocument)app.ActiveDocument).PropertySets["Design Tracking Properties"]["Part Number"].Value);
+            Assert.Equal(new[] { "user", "activity", "assistant" }, history.Select(m => m.Role));
+            Assert.Equal("Ergebnis von mcp__inventor__set_iproperty: true", history.Last().Text);
+            Assert.True(client.Usage.RequestCount > 0);
+
+            // The next message resumes the CLI conversation; after ResetSession it starts anew.
+            (_, requests) = await Send(client, "Zweite Nachricht");
+            Assert.Contains("CC-1", requests.Last().Body);
+            ((ClaudeCodeClient)client).ResetSession();
+            (history, requests) = await Send(client, "Dritte Nachricht");
+            Assert.DoesNotContain("CC-1", requests.Last().Body);
+            Assert.Equal("Du hast geschrieben: Dritte Nachricht", history.Last().Text);
+        }
+    }
+}
