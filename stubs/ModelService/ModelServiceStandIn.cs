@@ -214,25 +214,61 @@ namespace InventorKI.StandIns
 
         // ----- OpenAI Responses (SSE), as the Codex CLI uses it -----
 
+        /// <summary>
+        /// Function tools from the request: top-level ones and those in additional_tools
+        /// namespaces (a namespace other than "functions" prefixes its tools' names with "NS__").
+        /// </summary>
+        private static List<string> ResponsesTools(JsonObject req, JsonArray input)
+        {
+            var names = new List<string>();
+            void Walk(JsonArray? tools, string prefix)
+            {
+                foreach (var t in tools ?? new JsonArray())
+                {
+                    var type = (string?)t?["type"];
+                    if (type == "namespace") Walk(t!["tools"] as JsonArray, (string?)t["name"] == "functions" ? "" : (string)t["name"]! + "__");
+                    else if (type is "function" or "custom") names.Add(prefix + (string)t!["name"]!);
+                }
+            }
+            Walk(req["tools"] as JsonArray, "");
+            foreach (var item in input.Where(i => (string?)i?["type"] == "additional_tools"))
+                Walk(item!["tools"] as JsonArray, "");
+            return names;
+        }
+
         private static async Task Responses(HttpContext ctx, JsonObject req)
         {
-            var tools = (req["tools"] as JsonArray ?? new JsonArray()).Where(t => (string?)t?["type"] == "function").Select(t => (string)t!["name"]!).ToList();
             var input = req["input"] as JsonArray ?? new JsonArray();
-            var names = input.Where(i => (string?)i?["type"] == "function_call").ToDictionary(i => (string)i!["call_id"]!, i => (string)i!["name"]!);
-            var results = new List<(string, string)>();
-            for (int i = input.Count - 1; i >= 0 && (string?)input[i]!["type"] == "function_call_output"; i--)
-            {
-                var output = input[i]!["output"];
-                results.Insert(0, (names.GetValueOrDefault((string)input[i]!["call_id"]!, "?"), output is JsonValue ? (string)output! : Text(output, p => (string?)p["text"])));
-            }
+            var tools = ResponsesTools(req, input);
+            var calls = input.Where(i => (string?)i?["type"] is "function_call" or "custom_tool_call").ToDictionary(i => (string)i!["call_id"]!, i => (string)i!["name"]!);
+            // Results are the call outputs after the newest assistant message.
+            int lastAssistant = input.Select((item, i) => (item, i)).LastOrDefault(x => (string?)x.item?["role"] == "assistant").i;
+            var results = input.Skip(lastAssistant).Where(i => (string?)i?["type"] is "function_call_output" or "custom_tool_call_output")
+                .Select(i => (calls.GetValueOrDefault((string)i!["call_id"]!, "?"), i["output"] is JsonValue v ? (string)v! : Text(i["output"], p => (string?)p["text"]))).ToList();
             var lastUser = input.LastOrDefault(i => (string?)i?["role"] == "user");
             var content = lastUser?["content"];
-            var reply = Compute(tools, results, Text(content, p => (string?)p["text"]), Images(content, "input_image"));
+            var userText = Text(content, p => (string?)p["text"]);
+
+            // Codex may defer an MCP server's tools behind its `exec` code tool ("Deferred tool
+            // namespaces: - NS"); a call of such a tool goes through exec as tools.NS__NAME(args).
+            var deferred = input.SelectMany(i => i?["content"] as JsonArray ?? new JsonArray()).Select(p => (string?)p?["text"] ?? "")
+                .Where(t => t.Contains("Deferred tool namespaces:"))
+                .SelectMany(t => t.Split('\n').SkipWhile(l => !l.Contains("Deferred tool namespaces:")).Skip(1).TakeWhile(l => l.StartsWith("- ")).Select(l => l[2..].Trim()))
+                .ToList();
+            var viaExec = new HashSet<string>();
+            if (tools.Contains("exec"))
+                foreach (var ns in deferred)
+                    foreach (var line in userText.Split('\n').Select(l => l.Trim().Split(' ')).Where(w => w.Length > 1 && w[0] == "tool"))
+                        if (viaExec.Add($"{ns}__{line[1]}")) tools.Add($"{ns}__{line[1]}");
+
+            var reply = Compute(tools, results, userText, Images(content, "input_image"));
             var id = "resp_" + Guid.NewGuid().ToString("N")[..16];
             var items = new List<object>();
             if (reply.Text.Length > 0)
                 items.Add(new { type = "message", id = "msg_" + id[5..], role = "assistant", status = "completed", content = new[] { new { type = "output_text", text = reply.Text, annotations = Array.Empty<object>() } } });
-            items.AddRange(reply.Calls.Select((c, i) => (object)new { type = "function_call", id = $"fc_{i}_{id[5..]}", call_id = $"call_{i}_{id[5..]}", name = c.Name, arguments = c.Arguments, status = "completed" }));
+            items.AddRange(reply.Calls.Select((c, i) => viaExec.Contains(c.Name)
+                ? (object)new { type = "custom_tool_call", id = $"ctc_{i}_{id[5..]}", call_id = $"call_{i}_{id[5..]}", name = "exec", input = $"text(JSON.stringify(await tools.{c.Name}({c.Arguments})));", status = "completed" }
+                : new { type = "function_call", id = $"fc_{i}_{id[5..]}", call_id = $"call_{i}_{id[5..]}", name = c.Name, arguments = c.Arguments, status = "completed" }));
             int inTokens = Tokens(req.ToJsonString()), outTokens = Tokens(reply.Text + string.Concat(reply.Calls.Select(c => c.Arguments)));
             var response = new { id, @object = "response", created_at = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), status = "completed", model = (string?)req["model"], output = items,
                 usage = new { input_tokens = inTokens, input_tokens_details = new { cached_tokens = 0 }, output_tokens = outTokens, output_tokens_details = new { reasoning_tokens = 0 }, total_tokens = inTokens + outTokens } };

@@ -64,5 +64,32 @@ namespace InventorKI.Tests
             Assert.DoesNotContain("CC-1", requests.Last().Body);
             Assert.Equal("Du hast geschrieben: Dritte Nachricht", history.Last().Text);
         }
+    
+        [Fact]
+        public async Task Codex_ToolRoundThenResumeThenReset()
+        {
+            var (client, app) = NewClient("codex", TestEnvironment.ServerUrl + "/v1");
+            var calls = new List<string>();
+            client.OnToolCall += (name, _) => calls.Add(name);
+            client.Permissions.AskUser = _ => Task.FromResult(PermissionDecision.AllowedOnce);
+            using var disposable = client as IDisposable;
+
+            var (history, requests) = await Send(client, "tool set_iproperty {\"prop_set_name\":\"Design Tracking Properties\",\"prop_name\":\"Part Number\",\"value\":\"CX-1\"}");
+            Assert.Equal(new[] { "set_iproperty" }, calls);
+            Assert.Equal("CX-1", ((Inventor.PartDocument)app.ActiveDocument).PropertySets["Design Tracking Properties"]["Part Number"].Value);
+            Assert.Equal(new[] { "user", "activity", "assistant" }, history.Select(m => m.Role));
+            Assert.StartsWith("Ergebnis von exec: Script completed", history.Last().Text);
+            Assert.Contains("true", history.Last().Text);
+            Assert.Contains("Du bist ein KI-Assistent", requests[0].Body);
+
+            (_, requests) = await Send(client, "Zweite Nachricht");
+            Assert.Contains("CX-1", requests.Last().Body);
+            ((CodexCliClient)client).ResetSession();
+            (history, requests) = await Send(client, "Dritte Nachricht");
+            Assert.DoesNotContain("CX-1", requests.Last().Body);
+            Assert.Equal("Du hast geschrieben: Dritte Nachricht", history.Last().Text);
+            Assert.True(client.Usage.RequestCount == 3 && client.Usage.InputTokens > 0);
+            Assert.Contains("Nutzer: A", await client.SummarizeAsync("Nutzer: A\n\nKI: B", "Fasse zusammen."));
+        }
     }
 }
