@@ -59,10 +59,11 @@ namespace InventorKI.AddIn.Core
             MassProperties mp = part.ComponentDefinition.MassProperties;
             return new
             {
+                // The API gives volume in cm^3 and area in cm^2.
                 mass_kg = Math.Round(mp.Mass, 6),
-                volume_mm3 = Math.Round(mp.Volume, 3),
-                volume_cm3 = Math.Round(mp.Volume / 1000.0, 6),
-                area_mm2 = Math.Round(mp.Area, 3)
+                volume_mm3 = Math.Round(mp.Volume * 1000.0, 3),
+                volume_cm3 = Math.Round(mp.Volume, 6),
+                area_mm2 = Math.Round(mp.Area * 100.0, 3)
             };
         }
 
