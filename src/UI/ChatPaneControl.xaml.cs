@@ -330,7 +330,7 @@ namespace InventorKI.AddIn.UI
             var copyBtn = FlatUiHelpers.BuildIconButton("\uE8C8", _theme, () =>
             {
                 try { System.Windows.Clipboard.SetText(body); } catch { }
-            }, fontSize: 12);
+            }, size: 12);
             copyBtn.ToolTip = "Nachricht kopieren";
             DockPanel.SetDock(copyBtn, Dock.Right);
             meta.Children.Add(copyBtn);

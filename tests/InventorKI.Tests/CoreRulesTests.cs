@@ -192,5 +192,16 @@ namespace InventorKI.Tests
             AddInLoadRulesCleanup.RunOnce(settings);
             Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7 }, File.ReadAllBytes(file));
         }
+    
+        [Fact]
+        public void SlashCommands_CoverThePanesCommandsAndFilterByPrefix()
+        {
+            var local = new[] { "model", "agent", "limit", "neu", "verlauf", "leseanfragen", "betadaten", "diagnose", "einstellungen", "version", "plan", "werkzeuge", "tokens", "name", "testnewervers" };
+            Assert.Equal(local, SlashCommands.All.Where(c => c.Kind == SlashCommandKind.Local).Select(c => c.Name));
+            Assert.Equal(new[] { "help", "search" }, SlashCommands.All.Where(c => c.Kind == SlashCommandKind.AiHint).Select(c => c.Name));
+            Assert.Equal(new[] { "tokens", "testnewervers" }, SlashCommands.Filter("T").Select(c => c.Name));
+            Assert.Equal(SlashCommands.All.Count, SlashCommands.Filter("").Count);
+            Assert.Empty(SlashCommands.Filter("xyz"));
+        }
     }
 }
