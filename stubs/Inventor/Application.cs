@@ -29,6 +29,7 @@ namespace Inventor
         public ApplicationAddIns ApplicationAddIns { get; }
         public CommandManager CommandManager { get; } = new CommandManager();
         public View ActiveView { get; } = new View();
+        public UserInterfaceManager UserInterfaceManager { get; } = new UserInterfaceManager();
         public bool SilentOperation { get; set; }
     }
 
@@ -196,6 +197,7 @@ namespace Inventor
 
     public class ControlDefinition
     {
+        internal ControlDefinitions Owner;
         public string InternalName { get; internal set; }
         public string DisplayName { get; internal set; }
         public string DescriptionText { get; internal set; }
@@ -206,11 +208,29 @@ namespace Inventor
         {
             if (!Enabled) throw new COMException($"Befehl '{InternalName}' ist zurzeit nicht ausfuehrbar.");
             ExecuteCount++;
+            Executed();
         }
+
+        /// <summary>What running the command does beyond counting; a button raises its event.</summary>
+        protected virtual void Executed()
+        {
+        }
+
+        public void Delete() => Owner.Items.Remove(this);
     }
 
     public class ControlDefinitions : ItemCollection<ControlDefinition>
     {
+        public ButtonDefinition AddButtonDefinition(string DisplayName, string InternalName, CommandTypesEnum Classification, string ClientId = "",
+            string DescriptionText = "", string ToolTipText = "", object StandardIcon = null, object LargeIcon = null, ButtonDisplayEnum ButtonDisplay = ButtonDisplayEnum.kAlwaysDisplayText)
+        {
+            if (Items.Exists(c => c.InternalName == InternalName))
+                throw new ArgumentException($"Ein Befehl '{InternalName}' ist schon registriert.");
+            var button = new ButtonDefinition { Owner = this, DisplayName = DisplayName, InternalName = InternalName, DescriptionText = DescriptionText };
+            Items.Add(button);
+            return button;
+        }
+
         internal ControlDefinitions()
         {
             Items.Add(new ControlDefinition { InternalName = "AppFileSaveCmd", DisplayName = "Speichern", DescriptionText = "Speichert das aktive Dokument." });
