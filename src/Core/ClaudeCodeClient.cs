@@ -11,30 +11,15 @@ namespace InventorKI.AddIn.Core
     /// tools reach it through this client's MCP endpoint; its own file and shell tools stay off.
     /// The CLI's session id is kept so the next message resumes the conversation.
     /// </summary>
-    public class ClaudeCodeClient : IChatClient, IDisposable
+    public class ClaudeCodeClient : CliAgentClient
     {
-        private readonly Settings _settings;
-        private readonly McpToolEndpoint _mcp;
         private string _sessionId;
 
-        public event Action<string> OnAssistantText;
-        public event Action<string> OnIntermediateNote;
-        public event Action<string, string> OnToolCall;
-        public PermissionManager Permissions { get; } = new PermissionManager();
-        public TokenUsageStats Usage { get; } = new TokenUsageStats();
-
-        public ClaudeCodeClient(Settings settings, InventorTools tools)
+        public ClaudeCodeClient(Settings settings, InventorTools tools) : base(settings, tools)
         {
-            _settings = settings;
-            Permissions.ConfirmReadToolsToo = settings.ConfirmReadToolsToo;
-            Permissions.AgentModeEnabled = settings.AgentModeEnabled;
-            Permissions.OnDecision += (toolName, risk, decision) =>
-                DebugLog.Log(LogCategory.Permission, $"{toolName} ({risk}): {decision}", null);
-            _mcp = new McpToolEndpoint(tools, Permissions, (name, input) => OnToolCall?.Invoke(name, input));
         }
 
-        /// <summary>The next message starts a new CLI conversation.</summary>
-        public void ResetSession() => _sessionId = null;
+        public override void ResetSession() => _sessionId = null;
 
         /// <summary>
         /// The model service comes from Settings.BaseUrl when set, the key from the settings when
@@ -64,7 +49,7 @@ namespace InventorKI.AddIn.Core
             return result;
         }
 
-        public async Task SendAsync(List<ChatMessage> history)
+        public override async Task SendAsync(List<ChatMessage> history)
         {
             Permissions.BeginRequest();
             var message = history.Last(m => m.Role == "user");
@@ -86,23 +71,16 @@ namespace InventorKI.AddIn.Core
             if (result.TryGetProperty("usage", out var u))
                 Usage.Add(Long(u, "input_tokens"), Long(u, "output_tokens"), Long(u, "cache_creation_input_tokens"), Long(u, "cache_read_input_tokens"), 0);
             var text = result.TryGetProperty("result", out var r) ? r.GetString() ?? "" : "";
-            OnAssistantText?.Invoke(text);
-            var activity = _mcp.TakeActivity();
-            if (activity.Count > 0)
-                history.Add(new ChatMessage { Role = "activity", Text = JsonSerializer.Serialize(activity) });
-            history.Add(new ChatMessage { Role = "assistant", Text = text });
+            Finish(history, text);
         }
 
         /// <summary>A one-shot run with the instruction as system prompt, no tools and no saved session.</summary>
-        public async Task<string> SummarizeAsync(string text, string instruction)
+        public override async Task<string> SummarizeAsync(string text, string instruction)
         {
             var args = new List<string> { "-p", "--output-format", "json", "--tools", "", "--strict-mcp-config", "--no-session-persistence", "--system-prompt", instruction };
             var result = await RunAsync(args, text);
             return result.TryGetProperty("result", out var r) ? r.GetString() ?? "" : "";
         }
 
-        private static long Long(JsonElement e, string name) => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt64() : 0;
-
-        public void Dispose() => _mcp.Dispose();
     }
 }

@@ -11,31 +11,16 @@ namespace InventorKI.AddIn.Core
     /// tools reach it through this client's MCP endpoint; its own shell tools stay off. The CLI's
     /// thread id is kept so the next message resumes the conversation.
     /// </summary>
-    public class CodexCliClient : IChatClient, IDisposable
+    public class CodexCliClient : CliAgentClient
     {
         private const string KeyVariable = "INVENTORKI_CODEX_API_KEY";
-        private readonly Settings _settings;
-        private readonly McpToolEndpoint _mcp;
         private string _threadId;
 
-        public event Action<string> OnAssistantText;
-        public event Action<string> OnIntermediateNote;
-        public event Action<string, string> OnToolCall;
-        public PermissionManager Permissions { get; } = new PermissionManager();
-        public TokenUsageStats Usage { get; } = new TokenUsageStats();
-
-        public CodexCliClient(Settings settings, InventorTools tools)
+        public CodexCliClient(Settings settings, InventorTools tools) : base(settings, tools)
         {
-            _settings = settings;
-            Permissions.ConfirmReadToolsToo = settings.ConfirmReadToolsToo;
-            Permissions.AgentModeEnabled = settings.AgentModeEnabled;
-            Permissions.OnDecision += (toolName, risk, decision) =>
-                DebugLog.Log(LogCategory.Permission, $"{toolName} ({risk}): {decision}", null);
-            _mcp = new McpToolEndpoint(tools, Permissions, (name, input) => OnToolCall?.Invoke(name, input));
         }
 
-        /// <summary>The next message starts a new CLI thread.</summary>
-        public void ResetSession() => _threadId = null;
+        public override void ResetSession() => _threadId = null;
 
         /// <summary>
         /// Settings.BaseUrl, when set, becomes a Responses-API model provider (with the settings'
@@ -80,7 +65,7 @@ namespace InventorKI.AddIn.Core
             .Where(i => i.GetProperty("type").GetString() == "agent_message")
             .Select(i => i.GetProperty("text").GetString()));
 
-        public async Task SendAsync(List<ChatMessage> history)
+        public override async Task SendAsync(List<ChatMessage> history)
         {
             Permissions.BeginRequest();
             var message = history.Last(m => m.Role == "user");
@@ -101,15 +86,11 @@ namespace InventorKI.AddIn.Core
                     Usage.Add(Long(u, "input_tokens"), Long(u, "output_tokens"), Long(u, "cache_write_input_tokens"), Long(u, "cached_input_tokens"), 0);
             }
             var text = ReplyOf(events);
-            OnAssistantText?.Invoke(text);
-            var activity = _mcp.TakeActivity();
-            if (activity.Count > 0)
-                history.Add(new ChatMessage { Role = "activity", Text = JsonSerializer.Serialize(activity) });
-            history.Add(new ChatMessage { Role = "assistant", Text = text });
+            Finish(history, text);
         }
 
         /// <summary>A one-shot run with the instruction, no Inventor tools and no saved thread.</summary>
-        public async Task<string> SummarizeAsync(string text, string instruction)
+        public override async Task<string> SummarizeAsync(string text, string instruction)
         {
             var args = new List<string> { "exec", "--ephemeral" };
             args.AddRange(ConfigArgs(instruction, false));
@@ -117,8 +98,5 @@ namespace InventorKI.AddIn.Core
             return ReplyOf(await RunAsync(args, text));
         }
 
-        private static long Long(JsonElement e, string name) => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt64() : 0;
-
-        public void Dispose() => _mcp.Dispose();
     }
 }
