@@ -198,6 +198,8 @@ namespace InventorKI.Tests
             var dir = TempDir();
             var (app, tools) = NewPart();
             var model = await SavedBlock(app, Path.Combine(dir, "block.ipt"));
+            await Call(tools, "add_hole", "{\"sketch_name\":\"Sketch1\",\"x_mm\":10,\"y_mm\":10,\"diameter_mm\":6}");
+            await Call(tools, "save_active_document");
             await Call(tools, "create_drawing");
             var view = Json(await Call(tools, "create_base_view", $"{{\"model_path\":{JsonSerializer.Serialize(model)},\"orientation\":\"front\",\"scale\":2,\"position_x_mm\":100,\"position_y_mm\":100}}"));
             Assert.Equal("VIEW1", view.GetProperty("view_name").GetString());
@@ -207,7 +209,10 @@ namespace InventorKI.Tests
             Assert.Equal("DET", Json(await Call(tools, "create_detail_view", "{\"parent_view_name\":\"VIEW1\",\"position_x_mm\":300,\"position_y_mm\":250,\"fence_center_x_mm\":100,\"fence_center_y_mm\":100,\"fence_radius_mm\":10,\"name\":\"DET\"}")).GetProperty("view_name").GetString());
 
             var curves = Json(await Call(tools, "list_drawing_view_curves", "{\"view_name\":\"VIEW1\"}"));
-            Assert.Equal(4, curves.GetArrayLength());
+            Assert.Equal(5, curves.GetArrayLength());
+            Assert.Equal("kCircleCurve", curves[4].GetProperty("type").GetString());
+            Assert.Equal(3.0, Json(await Call(tools, "add_radius_dimension", "{\"view_name\":\"VIEW1\",\"curve_ref\":\"C5\",\"text_x_mm\":1,\"text_y_mm\":1}")).GetProperty("value").GetDouble(), 6);
+            Assert.Equal(6.0, Json(await Call(tools, "add_diameter_dimension", "{\"view_name\":\"VIEW1\",\"curve_ref\":\"C5\",\"text_x_mm\":1,\"text_y_mm\":1}")).GetProperty("value").GetDouble(), 6);
             Assert.Equal(60.0, curves[0].GetProperty("geom").GetProperty("sx").GetDouble(), 6);
             Assert.Equal(40.0, Json(await Call(tools, "add_linear_dimension", "{\"view_name\":\"VIEW1\",\"ref1\":\"C1:start\",\"ref2\":\"C1:end\",\"text_x_mm\":100,\"text_y_mm\":70}")).GetProperty("value").GetDouble(), 6);
             Assert.Equal(20.0, Json(await Call(tools, "add_linear_dimension", "{\"view_name\":\"VIEW1\",\"ref1\":\"C1\",\"ref2\":\"C3\",\"text_x_mm\":100,\"text_y_mm\":70}")).GetProperty("value").GetDouble(), 6);
@@ -223,7 +228,7 @@ namespace InventorKI.Tests
             await Call(tools, "delete_drawing_view", "{\"view_name\":\"VIEW2\"}");
             var sheet = Json(await Call(tools, "inspect_model")).GetProperty("sheets")[0];
             Assert.Equal(3, sheet.GetProperty("view_count").GetInt32());
-            Assert.Equal(2, sheet.GetProperty("dimension_count").GetInt32());
+            Assert.Equal(4, sheet.GetProperty("dimension_count").GetInt32());
 
             foreach (var format in new[] { "pdf", "dwg", "dxf" })
             {
