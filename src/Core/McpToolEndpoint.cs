@@ -123,10 +123,11 @@ namespace InventorKI.AddIn.Core
                 var denied = JsonSerializer.Serialize(new { error = AgentNudges.DeniedByUserResult, guidance = AgentNudges.DeniedByUserInstruction });
                 return new { content = new[] { new { type = "text", text = denied } }, isError = true };
             }
+            var stopwatch = System.Diagnostics.Stopwatch.StartNew();
             var result = await ToolRegistry.Dispatch(_tools, name, input);
             var payload = JsonSerializer.Serialize(result);
             bool failed = AgentNudges.LooksLikeToolFailure(payload);
-            BetaLog.LogToolCall(name, 0, !failed, payload.Length);
+            BetaLog.LogToolCall(name, stopwatch.ElapsedMilliseconds, !failed, payload.Length);
             var content = new List<object>();
             if (failed)
                 payload = JsonSerializer.Serialize(new { result, agent_guidance = AgentNudges.ToolFailedInstruction });
