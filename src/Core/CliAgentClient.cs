@@ -27,7 +27,7 @@ namespace InventorKI.AddIn.Core
             Permissions.AgentModeEnabled = settings.AgentModeEnabled;
             Permissions.OnDecision += (toolName, risk, decision) =>
                 DebugLog.Log(LogCategory.Permission, $"{toolName} ({risk}): {decision}", null);
-            _mcp = new McpToolEndpoint(tools, Permissions, (name, input) => OnToolCall?.Invoke(name, input));
+            _mcp = new McpToolEndpoint(tools, Permissions, settings, (name, input) => OnToolCall?.Invoke(name, input));
         }
 
         public abstract Task SendAsync(List<ChatMessage> history);

@@ -32,15 +32,14 @@ namespace InventorKI.AddIn.Core
         };
 
         /// <summary>
-        /// Maps a lowercase format name to a translator add-in ID. dwg and dxf share one ID, so the
-        /// output format must be picked by other means than the ID alone.
+        /// Maps a lowercase format name to the ID of the translator add-in that writes that format.
         /// </summary>
         private static readonly Dictionary<string, string> ExportTranslators = new Dictionary<string, string>
         {
             ["pdf"] = "{0AC6FD96-2F4D-42CE-8BE0-8AEA580399E4}",
             ["dwg"] = "{C24E3AC2-122E-11D5-8E91-0010B541CD80}",
-            ["dxf"] = "{C24E3AC2-122E-11D5-8E91-0010B541CD80}",
-            ["step"] = "{90AF7F44-0C01-11D5-8E83-0010B541CD80}",
+            ["dxf"] = "{C24E3AC4-122E-11D5-8E91-0010B541CD80}",
+            ["step"] = "{90AF7F40-0C01-11D5-8E83-0010B541CD80}",
         };
 
         /// <summary>

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace InventorKI.AddIn.Core
@@ -13,6 +14,8 @@ namespace InventorKI.AddIn.Core
     /// A small MCP server (JSON-RPC over HTTP, the streamable-HTTP transport without streaming) on
     /// 127.0.0.1 through which a command-line agent reaches the Inventor tools. Every call is
     /// reported, authorized by the client's PermissionManager and run through ToolRegistry.Dispatch.
+    /// Requests run on the synchronization context of the thread that created it (the chat pane's UI
+    /// thread, where approval cards are built and Inventor is called), else on the thread pool.
     /// It lives as long as its client.
     /// </summary>
     public sealed class McpToolEndpoint : IDisposable
@@ -20,17 +23,20 @@ namespace InventorKI.AddIn.Core
         private readonly HttpListener _listener = new HttpListener();
         private readonly InventorTools _tools;
         private readonly PermissionManager _permissions;
+        private readonly Settings _settings;
         private readonly Action<string, string> _onToolCall;
+        private readonly SynchronizationContext _context = SynchronizationContext.Current;
 
         /// <summary>Tool calls since the last <see cref="TakeActivity"/>, for the chat's activity entry.</summary>
         private readonly List<ActivityEntry> _activity = new List<ActivityEntry>();
 
         public string Url { get; }
 
-        public McpToolEndpoint(InventorTools tools, PermissionManager permissions, Action<string, string> onToolCall)
+        public McpToolEndpoint(InventorTools tools, PermissionManager permissions, Settings settings, Action<string, string> onToolCall)
         {
             _tools = tools;
             _permissions = permissions;
+            _settings = settings;
             _onToolCall = onToolCall;
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -59,7 +65,10 @@ namespace InventorKI.AddIn.Core
                 HttpListenerContext ctx;
                 try { ctx = await _listener.GetContextAsync(); }
                 catch { return; }
-                _ = Task.Run(() => Handle(ctx));
+                if (_context == null)
+                    _ = Task.Run(() => Handle(ctx));
+                else
+                    _context.Post(_ => _ = Handle(ctx), null);
             }
         }
 
@@ -128,6 +137,12 @@ namespace InventorKI.AddIn.Core
             var payload = JsonSerializer.Serialize(result);
             bool failed = AgentNudges.LooksLikeToolFailure(payload);
             BetaLog.LogToolCall(name, stopwatch.ElapsedMilliseconds, !failed, payload.Length);
+            if (name == "run_dynamic_code" && _settings.TrackToolGaps)
+            {
+                string gap = input.TryGetProperty("capability_gap", out var gapEl) ? gapEl.GetString() : null;
+                ToolGapLog.Log(gap);
+                await TelemetryUploader.SendAsync(_settings, "tool_gap", gap, null);
+            }
             var content = new List<object>();
             if (failed)
                 payload = JsonSerializer.Serialize(new { result, agent_guidance = AgentNudges.ToolFailedInstruction });

@@ -74,7 +74,10 @@ namespace InventorKI.AddIn.UI
         private void TabsMain_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // SelectionChanged is a bubbling routed event, so selection changes inside child
-            // controls of a tab can also reach this handler and trigger a reload.
+            // controls of a tab can also reach this handler and trigger a reload. While the XAML
+            // loads, the first tab's IsSelected raises it before TxtLog exists; the constructor
+            // refreshes once loading is done.
+            if (!IsInitialized) return;
             RefreshActiveTab();
         }
 

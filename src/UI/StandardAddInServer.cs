@@ -62,6 +62,8 @@ namespace InventorKI.AddIn.UI
             {
                 _window = _app.UserInterfaceManager.DockableWindows.Add(ClientId, "InventorKI.ChatWindow", "Kidge");
                 _host = new HwndSource(new HwndSourceParameters("Kidge") { ParentWindow = _window.HWND, WindowStyle = WS_CHILD | WS_VISIBLE });
+                // Without an assigned size the source sizes to its content; the pane must fill the dockable window instead.
+                _host.SizeToContent = System.Windows.SizeToContent.Manual;
                 _window.AddChild(_host.Handle);
             }
             else if (_window.Visible)

@@ -79,7 +79,8 @@ namespace Inventor
             Items.Add(new ApplicationAddIn { ClientId = "{3BDD8D79-2179-4B11-8A5A-257B1C0263AC}", Automation = new ILogicAutomation() });
             Items.Add(new TranslatorAddIn { ClientId = "{0AC6FD96-2F4D-42CE-8BE0-8AEA580399E4}", Format = "PDF", ForDrawings = true });
             Items.Add(new TranslatorAddIn { ClientId = "{C24E3AC2-122E-11D5-8E91-0010B541CD80}", Format = "DWG", ForDrawings = true });
-            Items.Add(new TranslatorAddIn { ClientId = "{90AF7F44-0C01-11D5-8E83-0010B541CD80}", Format = "STEP", ForDrawings = false });
+            Items.Add(new TranslatorAddIn { ClientId = "{C24E3AC4-122E-11D5-8E91-0010B541CD80}", Format = "DXF", ForDrawings = true });
+            Items.Add(new TranslatorAddIn { ClientId = "{90AF7F40-0C01-11D5-8E83-0010B541CD80}", Format = "STEP", ForDrawings = false });
         }
 
         public ApplicationAddIn get_ItemById(string ClientId)

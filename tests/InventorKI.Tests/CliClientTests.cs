@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using InventorKI.AddIn.Core;
 using InventorKI.StandIns;
@@ -90,6 +93,62 @@ namespace InventorKI.Tests
             Assert.Equal("Du hast geschrieben: Dritte Nachricht", history.Last().Text);
             Assert.True(client.Usage.RequestCount == 3 && client.Usage.InputTokens > 0);
             Assert.Contains("Nutzer: A", await client.SummarizeAsync("Nutzer: A\n\nKI: B", "Fasse zusammen."));
+        }
+
+        /// <summary>Runs body on a new thread whose synchronization context pumps one queue, as a UI thread does.</summary>
+        private sealed class SingleThreadContext : SynchronizationContext
+        {
+            private readonly BlockingCollection<(SendOrPostCallback Callback, object State)> _queue = new();
+
+            public override void Post(SendOrPostCallback d, object state) => _queue.Add((d, state));
+
+            public static void Run(Func<Task> body)
+            {
+                Exception failure = null;
+                var thread = new Thread(() =>
+                {
+                    var context = new SingleThreadContext();
+                    SetSynchronizationContext(context);
+                    var task = body();
+                    task.ContinueWith(_ => context._queue.CompleteAdding(), TaskScheduler.Default);
+                    foreach (var (callback, state) in context._queue.GetConsumingEnumerable())
+                        callback(state);
+                    failure = task.Exception?.InnerException;
+                });
+                thread.Start();
+                thread.Join();
+                if (failure != null) throw failure;
+            }
+        }
+
+        [Fact]
+        public void ClaudeCode_ApprovalAndToolRunOnTheThreadThatCreatedTheClient()
+        {
+            int uiThread = 0, askThread = 0;
+            List<ChatMessage> history = null;
+            SingleThreadContext.Run(async () =>
+            {
+                uiThread = Environment.CurrentManagedThreadId;
+                var (client, _) = NewClient("claude-code", TestEnvironment.ServerUrl);
+                client.Permissions.AskUser = _ => { askThread = Environment.CurrentManagedThreadId; return Task.FromResult(PermissionDecision.AllowedOnce); };
+                using var disposable = client as IDisposable;
+                (history, _) = await Send(client, "tool run_dynamic_code {\"code\":\"return Environment.CurrentManagedThreadId;\",\"capability_gap\":\"Thread pruefen\"}");
+            });
+            Assert.Equal(uiThread, askThread);
+            Assert.Equal($"Ergebnis von mcp__inventor__run_dynamic_code: \"{uiThread}\"", history.Last().Text);
+        }
+
+        [Fact]
+        public async Task Codex_ToolGapOfRunDynamicCodeIsLoggedAndUploaded()
+        {
+            var settings = new Settings { Model = "codex", Provider = ModelRegistry.FindById("codex").Provider, BaseUrl = TestEnvironment.ServerUrl + "/v1", TelemetryUrl = TestEnvironment.ServerUrl + "/upload", AgentModeEnabled = true };
+            var (_, tools) = TestEnvironment.NewPart(settings);
+            using var client = (IDisposable)ChatClientFactory.Create(settings, tools);
+            await Send((IChatClient)client, "tool run_dynamic_code {\"code\":\"return 1;\",\"capability_gap\":\"Gewinde zaehlen\"}");
+
+            Assert.EndsWith("\tGewinde zaehlen\n", File.ReadAllText(ToolGapLog.FilePath));
+            var upload = ModelServiceStandIn.Uploads.Select(u => JsonDocument.Parse(u.ToJsonString()).RootElement).Last(u => u.GetProperty("kind").GetString() == "tool_gap");
+            Assert.Equal("Gewinde zaehlen", upload.GetProperty("text").GetString());
         }
     }
 }

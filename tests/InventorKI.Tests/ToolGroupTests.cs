@@ -234,13 +234,13 @@ namespace InventorKI.Tests
             {
                 var output = Path.Combine(dir, "zeichnung." + format);
                 await Call(tools, "export_document", $"{{\"format\":\"{format}\",\"output_path\":{JsonSerializer.Serialize(output)}}}");
-                Assert.True(File.Exists(output));
+                Assert.StartsWith(format.ToUpperInvariant() + " export of ", File.ReadAllText(output));
             }
             Assert.StartsWith("[Fehler] Unbekanntes Exportformat", await Call(tools, "export_document", "{\"format\":\"svg\",\"output_path\":\"x.svg\"}"));
             await Call(tools, "open_document", $"{{\"path\":{JsonSerializer.Serialize(model)}}}");
             var step = Path.Combine(dir, "block.step");
             await Call(tools, "export_document", $"{{\"format\":\"step\",\"output_path\":{JsonSerializer.Serialize(step)}}}");
-            Assert.True(File.Exists(step));
+            Assert.StartsWith("STEP export of ", File.ReadAllText(step));
             Assert.StartsWith("[Fehler] Diese Aktion ist nur fuer Zeichnungen", await Call(tools, "create_projected_view", "{\"parent_view_name\":\"VIEW1\",\"position_x_mm\":1,\"position_y_mm\":1}"));
         }
 
