@@ -21,19 +21,14 @@ namespace InventorKI.AddIn.Core
         public event Action<string> OnAssistantText;
         public event Action<string> OnIntermediateNote;
         public event Action<string, string> OnToolCall;
-        public PermissionManager Permissions { get; } = new PermissionManager();
+        public PermissionManager Permissions { get; }
         public TokenUsageStats Usage { get; } = new TokenUsageStats();
 
         public ClaudeApiClient(Settings settings, InventorTools tools)
         {
             _settings = settings;
             _tools = tools;
-            // These settings are copied once when the client is built. Changing them in Settings
-            // later does not reach the PermissionManager.
-            Permissions.ConfirmReadToolsToo = settings.ConfirmReadToolsToo;
-            Permissions.AgentModeEnabled = settings.AgentModeEnabled;
-            Permissions.OnDecision += (toolName, risk, decision) =>
-                DebugLog.Log(LogCategory.Permission, $"{toolName} ({risk}): {decision}", null);
+            Permissions = PermissionManager.FromSettings(settings);
             // The ten-minute timeout applies to each individual request, not to the whole
             // SendAsync loop.
             _http = new HttpClient
@@ -749,16 +744,7 @@ GEDAECHTNIS:
                         catch { /* Ergebnisformat unbekannt - dann einfach nichts freischalten */ }
                     }
 
-                    // The capability_gap text is logged and uploaded only when TrackToolGaps is
-                    // set. A missing field is passed on as null.
-                    if (toolName == "run_dynamic_code" && _settings.TrackToolGaps)
-                    {
-                        string gap = input.TryGetProperty("capability_gap", out var capGapEl) ? capGapEl.GetString() : null;
-                        ToolGapLog.Log(gap);
-                        // The upload is awaited inside the tool loop, so its duration adds to the
-                        // round. An exception from it propagates out of SendAsync.
-                        await TelemetryUploader.SendAsync(_settings, "tool_gap", gap, null);
-                    }
+                    await ToolGapLog.TrackAsync(_settings, toolName, input);
 
                     // capture_views results skip the failure wrapper and truncation, because the
                     // content is a list of text and image blocks rather than a JSON string.

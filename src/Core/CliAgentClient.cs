@@ -17,16 +17,13 @@ namespace InventorKI.AddIn.Core
         public event Action<string> OnAssistantText;
         public event Action<string> OnIntermediateNote;
         public event Action<string, string> OnToolCall;
-        public PermissionManager Permissions { get; } = new PermissionManager();
+        public PermissionManager Permissions { get; }
         public TokenUsageStats Usage { get; } = new TokenUsageStats();
 
         protected CliAgentClient(Settings settings, InventorTools tools)
         {
             _settings = settings;
-            Permissions.ConfirmReadToolsToo = settings.ConfirmReadToolsToo;
-            Permissions.AgentModeEnabled = settings.AgentModeEnabled;
-            Permissions.OnDecision += (toolName, risk, decision) =>
-                DebugLog.Log(LogCategory.Permission, $"{toolName} ({risk}): {decision}", null);
+            Permissions = PermissionManager.FromSettings(settings);
             _mcp = new McpToolEndpoint(tools, Permissions, settings, (name, input) => OnToolCall?.Invoke(name, input));
         }
 

@@ -137,12 +137,7 @@ namespace InventorKI.AddIn.Core
             var payload = JsonSerializer.Serialize(result);
             bool failed = AgentNudges.LooksLikeToolFailure(payload);
             BetaLog.LogToolCall(name, stopwatch.ElapsedMilliseconds, !failed, payload.Length);
-            if (name == "run_dynamic_code" && _settings.TrackToolGaps)
-            {
-                string gap = input.TryGetProperty("capability_gap", out var gapEl) ? gapEl.GetString() : null;
-                ToolGapLog.Log(gap);
-                await TelemetryUploader.SendAsync(_settings, "tool_gap", gap, null);
-            }
+            await ToolGapLog.TrackAsync(_settings, name, input);
             var content = new List<object>();
             if (failed)
                 payload = JsonSerializer.Serialize(new { result, agent_guidance = AgentNudges.ToolFailedInstruction });

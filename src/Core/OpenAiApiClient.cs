@@ -27,17 +27,14 @@ namespace InventorKI.AddIn.Core
         public event Action<string> OnAssistantText;
         public event Action<string> OnIntermediateNote;
         public event Action<string, string> OnToolCall;
-        public PermissionManager Permissions { get; } = new PermissionManager();
+        public PermissionManager Permissions { get; }
         public TokenUsageStats Usage { get; } = new TokenUsageStats();
 
         public OpenAiApiClient(Settings settings, InventorTools tools)
         {
             _settings = settings;
             _tools = tools;
-            Permissions.ConfirmReadToolsToo = settings.ConfirmReadToolsToo;
-            Permissions.AgentModeEnabled = settings.AgentModeEnabled;
-            Permissions.OnDecision += (toolName, risk, decision) =>
-                DebugLog.Log(LogCategory.Permission, $"{toolName} ({risk}): {decision}", null);
+            Permissions = PermissionManager.FromSettings(settings);
         }
 
         /// <summary>
@@ -193,12 +190,7 @@ namespace InventorKI.AddIn.Core
                         foreach (var item in JsonDocument.Parse(resultPayload).RootElement.EnumerateArray())
                             if (item.TryGetProperty("name", out var n)) _unlockedTools.Add(n.GetString());
 
-                    if (toolName == "run_dynamic_code" && _settings.TrackToolGaps)
-                    {
-                        string gap = input.TryGetProperty("capability_gap", out var gapEl) ? gapEl.GetString() : null;
-                        ToolGapLog.Log(gap);
-                        await TelemetryUploader.SendAsync(_settings, "tool_gap", gap, null);
-                    }
+                    await ToolGapLog.TrackAsync(_settings, toolName, input);
 
                     // The pictures cannot go into a tool message; they follow in one extra user message.
                     if (toolName == "capture_views")

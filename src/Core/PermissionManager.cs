@@ -39,6 +39,18 @@ namespace InventorKI.AddIn.Core
         /// <summary>Reports every decision: tool name, risk, decision.</summary>
         public event Action<string, ToolRisk, PermissionDecision>? OnDecision;
 
+        /// <summary>
+        /// A client's manager: the settings are copied once when the client is built, so changing
+        /// them later does not reach it; every decision goes to the debug log.
+        /// </summary>
+        public static PermissionManager FromSettings(Settings settings)
+        {
+            var permissions = new PermissionManager { ConfirmReadToolsToo = settings.ConfirmReadToolsToo, AgentModeEnabled = settings.AgentModeEnabled };
+            permissions.OnDecision += (toolName, risk, decision) =>
+                DebugLog.Log(LogCategory.Permission, $"{toolName} ({risk}): {decision}", null);
+            return permissions;
+        }
+
         public void BeginRequest() => _grantedForRequest.Clear();
 
         public void ResetSession()

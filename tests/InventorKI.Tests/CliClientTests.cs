@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using InventorKI.AddIn.Core;
@@ -147,8 +146,7 @@ namespace InventorKI.Tests
             await Send((IChatClient)client, "tool run_dynamic_code {\"code\":\"return 1;\",\"capability_gap\":\"Gewinde zaehlen\"}");
 
             Assert.EndsWith("\tGewinde zaehlen\n", File.ReadAllText(ToolGapLog.FilePath));
-            var upload = ModelServiceStandIn.Uploads.Select(u => JsonDocument.Parse(u.ToJsonString()).RootElement).Last(u => u.GetProperty("kind").GetString() == "tool_gap");
-            Assert.Equal("Gewinde zaehlen", upload.GetProperty("text").GetString());
+            Assert.Equal("Gewinde zaehlen", OutsideServicesTests.UploadsOf("tool_gap").Last().GetProperty("text").GetString());
         }
     }
 }

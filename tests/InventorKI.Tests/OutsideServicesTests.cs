@@ -22,7 +22,7 @@ namespace InventorKI.Tests
             UpdateCheckUrl = TestEnvironment.ServerUrl + "/version.txt",
         };
 
-        private static List<JsonElement> UploadsOf(string kind) => ModelServiceStandIn.Uploads
+        internal static List<JsonElement> UploadsOf(string kind) => ModelServiceStandIn.Uploads
             .Select(u => JsonDocument.Parse(u.ToJsonString()).RootElement).Where(u => u.GetProperty("kind").GetString() == kind).ToList();
 
         [Fact]
