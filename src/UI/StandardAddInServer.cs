@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Windows.Interop;
+using System.Windows.Threading;
 using Inventor;
 using InventorKI.AddIn.Core;
 
@@ -42,7 +43,9 @@ namespace InventorKI.AddIn.UI
 
             _button = _app.CommandManager.ControlDefinitions.AddButtonDefinition("Kidge", "InventorKI.ChatButton", CommandTypesEnum.kNonShapeEditCmdType,
                 ClientId, "Öffnet oder schließt den Kidge-KI-Chat.", "Kidge-KI-Chat");
-            _button.OnExecute += _ => ToggleChat();
+            // Inventor raises button events on its UI thread with no synchronization context; running the toggle
+            // through the thread's dispatcher sets its WPF context, which the pane's first client captures.
+            _button.OnExecute += _ => Dispatcher.CurrentDispatcher.Invoke(ToggleChat);
             if (_app.UserInterfaceManager.InterfaceStyle != InterfaceStyleEnum.kRibbonInterface) return;
             foreach (var ribbon in new[] { "ZeroDoc", "Part", "Assembly", "Drawing" })
             {
