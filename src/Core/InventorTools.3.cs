@@ -216,7 +216,8 @@ namespace InventorKI.AddIn.Core
                 "end" => PointIntentEnum.kEndPointIntent,
                 "mid" or "middle" => PointIntentEnum.kMidPointIntent,
                 "center" => PointIntentEnum.kCenterPointIntent,
-                _ => PointIntentEnum.kStartPointIntent
+                _ => throw new InvalidOperationException(
+                    $"Unbekannter Punkt '{parts[1]}' in '{reference}'. Erlaubt: start, end, mid, center.")
             };
 
             return sheet.CreateGeometryIntent(curve, intent);

@@ -119,13 +119,19 @@ namespace InventorKI.AddIn.Core
                         // away, so a long BOM does not leave many documents open. A failure here
                         // only leaves IProperties null for this file.
                         var (doc, wasOpenedHere) = ResolveModelDocumentTracked(f);
-                        iprops = ListIPropertiesFor(doc, propertyFilter);
-                        // Only successful loads count against the cap, so files that fail do not
-                        // use up one of the 30 slots.
-                        loaded++;
-                        if (wasOpenedHere)
+                        try
                         {
-                            try { doc.Close(true); } catch { }
+                            iprops = ListIPropertiesFor(doc, propertyFilter);
+                            // Only successful loads count against the cap, so files that fail do
+                            // not use up one of the 30 slots.
+                            loaded++;
+                        }
+                        finally
+                        {
+                            if (wasOpenedHere)
+                            {
+                                try { doc.Close(true); } catch { }
+                            }
                         }
                     }
                     catch { }

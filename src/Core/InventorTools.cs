@@ -187,12 +187,12 @@ public partial class InventorTools
         try { return compDef.WorkPlanes[primaryName]; }
         catch
         {
-            // Fallback ueber den Index: XY=1, XZ=2, sonst 3.
+            // Fallback ueber den Index in Inventors Reihenfolge: YZ=1, XZ=2, XY=3.
             int fallbackIndex = primaryName switch
             {
-                "XY Plane" => 1,
+                "XY Plane" => 3,
                 "XZ Plane" => 2,
-                _ => 3,
+                _ => 1,
             };
             return compDef.WorkPlanes[fallbackIndex];
         }

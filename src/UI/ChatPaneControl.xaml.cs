@@ -1013,8 +1013,9 @@ namespace InventorKI.AddIn.UI
             if (result != MessageBoxResult.Yes) return;
 
             ChatSessionStore.Delete(session.Id);
-            // Deleting the open chat also resets the view and starts a fresh session id. Without
-            // this, the next save would write the deleted chat back under its old id.
+            // Deleting the open chat also resets the view, the grants and the CLI session, and
+            // starts a fresh session id. Without this, the next save would write the deleted chat
+            // back under its old id.
             if (session.Id == _currentSessionId)
             {
                 _history.Clear();
@@ -1022,6 +1023,8 @@ namespace InventorKI.AddIn.UI
                 _currentGroup = null;
                 BtnOverload.Visibility = Visibility.Collapsed;
                 OverloadPanel.Visibility = Visibility.Collapsed;
+                _client.Permissions.ResetSession();
+                (_client as CliAgentClient)?.ResetSession();
                 StartNewSession();
             }
             PopulateHistoryPanel();
@@ -1032,8 +1035,11 @@ namespace InventorKI.AddIn.UI
             if (session.Id != _currentSessionId)
             {
                 // Switching saves the chat being left before the other one replaces it in the UI.
-                // Clicking the chat that is already open only closes the list.
+                // Clicking the chat that is already open only closes the list. As with "new chat",
+                // permission grants and the CLI clients' session state stay with the chat left.
                 SaveCurrentSession();
+                _client.Permissions.ResetSession();
+                (_client as CliAgentClient)?.ResetSession();
                 LoadSessionIntoUi(session);
             }
             HistoryListHost.Visibility = Visibility.Collapsed;

@@ -181,17 +181,19 @@ namespace Inventor
 
     public class WorkPlane
     {
-        public string Name { get; internal set; }
+        /// <summary>Settable as in Inventor, where a user may rename a plane (or a localized install names it).</summary>
+        public string Name { get; set; }
         internal int Axis;
     }
 
     public class WorkPlanes : ItemCollection<WorkPlane>
     {
+        /// <summary>Inventor's order of the origin planes: 1 = YZ, 2 = XZ, 3 = XY.</summary>
         internal WorkPlanes()
         {
-            Items.Add(new WorkPlane { Name = "XY Plane", Axis = 2 });
-            Items.Add(new WorkPlane { Name = "XZ Plane", Axis = 1 });
             Items.Add(new WorkPlane { Name = "YZ Plane", Axis = 0 });
+            Items.Add(new WorkPlane { Name = "XZ Plane", Axis = 1 });
+            Items.Add(new WorkPlane { Name = "XY Plane", Axis = 2 });
         }
 
         public WorkPlane this[string name] => Find(p => p.Name == name, $"Arbeitsebene '{name}'");

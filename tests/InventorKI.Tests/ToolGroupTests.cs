@@ -169,6 +169,15 @@ namespace InventorKI.Tests
             Assert.Equal("Revolution1", Json(await Call(rev, "revolve_sketch", "{\"sketch_name\":\"Sketch1\",\"axis_line_ref\":\"L5\"}")).GetProperty("feature_name").GetString());
             Assert.Equal(Math.PI * (4 - 1) * 3 * 1000, Json(await Call(rev, "get_mass_properties")).GetProperty("volume_mm3").GetDouble(), 1);
 
+            // A localized Inventor names the planes otherwise; the index fallback still finds XY.
+            var (localApp, local) = NewPart();
+            var planes = ((Inventor.PartDocument)localApp.ActiveDocument).ComponentDefinition.WorkPlanes;
+            foreach (Inventor.WorkPlane plane in planes) plane.Name = plane.Name.Replace(" Plane", "-Ebene");
+            await Call(local, "create_sketch", "{\"plane\":\"XY\"}");
+            await Call(local, "add_sketch_rectangle", "{\"sketch_name\":\"Sketch1\",\"x1_mm\":0,\"y1_mm\":0,\"x2_mm\":40,\"y2_mm\":20}");
+            await Call(local, "extrude_sketch", "{\"sketch_name\":\"Sketch1\",\"distance_mm\":10}");
+            Assert.Equal(10.0, Json(await Call(local, "inspect_model")).GetProperty("bounding_box_mm").GetProperty("dz").GetDouble(), 6);
+
             Assert.Contains("Steel", await Call(tools, "list_materials"));
             Assert.StartsWith("[Fehler] Unbekannte Ebene", await Call(tools, "create_sketch", "{\"plane\":\"AB\"}"));
             Assert.StartsWith("[Fehler] Keine Skizze mit dem Namen", await Call(tools, "extrude_sketch", "{\"sketch_name\":\"Sketch9\",\"distance_mm\":1}"));
