@@ -169,18 +169,17 @@ namespace InventorKI.AddIn.Core
 
             // Stays null for non-cylindrical faces or when reading the geometry fails, so the JSON
             // holds null rather than a number.
-            double? radiusCm = null;
-            double? diameterCm = null;
+            double? radiusMm = null;
+            double? diameterMm = null;
             try
             {
                 var geom = face.Geometry as Cylinder;
                 if (geom != null)
                 {
                     // The radius from the API is in cm. Multiplying by 10 gives mm, so radius 0.5
-                    // cm becomes 5.0, diameter 10.0. The result feeds the *_mm fields despite the
-                    // local names.
-                    radiusCm = System.Math.Round(geom.Radius * 10.0, 3);
-                    diameterCm = System.Math.Round(geom.Radius * 2.0 * 10.0, 3);
+                    // cm becomes 5.0, diameter 10.0.
+                    radiusMm = System.Math.Round(geom.Radius * 10.0, 3);
+                    diameterMm = System.Math.Round(geom.Radius * 2.0 * 10.0, 3);
                 }
             }
             catch { }
@@ -202,8 +201,8 @@ namespace InventorKI.AddIn.Core
                 name = $"F{index}",
                 surface_type = surfaceType,
                 area_cm2 = areaCm2,
-                diameter_mm = diameterCm,
-                radius_mm = radiusCm
+                diameter_mm = diameterMm,
+                radius_mm = radiusMm
             };
         }
 
@@ -215,7 +214,7 @@ namespace InventorKI.AddIn.Core
                 .Replace("Object", "");
 
             // -1 stays as the sentinel when the evaluator or the length query throws.
-            double lengthCm = -1;
+            double lengthMm = -1;
             try
             {
                 CurveEvaluator eval = edge.Evaluator;
@@ -225,7 +224,7 @@ namespace InventorKI.AddIn.Core
                 // Measures the whole edge, from its first to its last parameter. The result in cm
                 // is multiplied by 10 to give mm, so 3.2 cm becomes 32.0.
                 eval.GetLengthAtParam(start, end, out length);
-                lengthCm = System.Math.Round(length * 10.0, 2);
+                lengthMm = System.Math.Round(length * 10.0, 2);
             }
             catch { }
 
@@ -233,7 +232,7 @@ namespace InventorKI.AddIn.Core
             {
                 name = $"E{index}",
                 curve_type = curveType,
-                length_mm = lengthCm
+                length_mm = lengthMm
             };
         }
 

@@ -103,7 +103,7 @@ namespace InventorKI.AddIn.Core
             // Once a file-name or property filter is given, the cap of 30 full iProperty loads no
             // longer applies, because the filter already keeps each entry small. Only unfiltered
             // calls are limited and can set truncated.
-            bool fullLoadCapReached = hasFileFilter || hasPropFilter;
+            bool capLifted = hasFileFilter || hasPropFilter;
             const int cap = 30;
             bool truncated = false;
             int loaded = 0;
@@ -111,7 +111,7 @@ namespace InventorKI.AddIn.Core
             foreach (string f in filtered)
             {
                 object iprops = null;
-                if (includeIProperties && (fullLoadCapReached || loaded < cap))
+                if (includeIProperties && (capLifted || loaded < cap))
                 {
                     try
                     {
@@ -136,7 +136,7 @@ namespace InventorKI.AddIn.Core
                     }
                     catch { }
                 }
-                else if (includeIProperties && !fullLoadCapReached)
+                else if (includeIProperties && !capLifted)
                 {
                     truncated = true;
                 }

@@ -96,7 +96,7 @@ namespace InventorKI.AddIn.Core
         }
 
         /// <summary>Task-Plan setzen. Inventor-unabhaengig.</summary>
-        public string SetTaskPlan(List<(string desc, string tool)> steps)
+        public string SetTaskPlan(List<(string description, string successCriterion)> steps)
         {
             return Plan.SetPlan(steps);
         }

@@ -38,7 +38,7 @@ namespace InventorKI.AddIn.Core
         }
 
         /// <summary>Replaces any earlier plan; steps are numbered from 1.</summary>
-        public string SetPlan(List<(string desc, string tool)> steps)
+        public string SetPlan(List<(string description, string successCriterion)> steps)
         {
             Steps.Clear();
             foreach (var (desc, criterion) in steps)

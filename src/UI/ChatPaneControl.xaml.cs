@@ -1570,7 +1570,7 @@ namespace InventorKI.AddIn.UI
         private void HandleTokensCommand()
         {
             var usage = _client.Usage;
-            var (compressedTokens, compactThreshold) = ChatCompactor.GetContextInfo(_history, _settings.ChatCompressionLevel);
+            var (historyTokens, compactThreshold) = ChatCompactor.GetContextInfo(_history, _settings.ChatCompressionLevel);
 
             var lines = new List<string>
             {
@@ -1581,7 +1581,7 @@ namespace InventorKI.AddIn.UI
                 lines.Add($"- davon Prompt-Cache: {usage.CacheCreationInputTokens} neu geschrieben, {usage.CacheReadInputTokens} aus dem Cache gelesen (guenstiger als normale Eingabe-Tokens)");
             if (usage.WebSearchRequests > 0)
                 lines.Add($"- {usage.WebSearchRequests} native Websuche(n) (Claude, ${usage.WebSearchRequests * 0.01:0.00} bei $10/1000 Suchen, zusaetzlich zu den Tokens oben)");
-            lines.Add($"Aktuelle Verlaufsgroesse (Schaetzung): ~{compressedTokens} Token (Komprimierung greift ab ~{compactThreshold} bei Stufe \"{_settings.ChatCompressionLevel}\").");
+            lines.Add($"Aktuelle Verlaufsgroesse (Schaetzung): ~{historyTokens} Token (Komprimierung greift ab ~{compactThreshold} bei Stufe \"{_settings.ChatCompressionLevel}\").");
             lines.Add("Nicht verfuegbar: Gesamt-Kontingent/-Budget beim Anbieter (z. B. \"X % des Monatsguthabens\") - braucht einen separaten Admin-API-Key, nicht den normalen Chat-Key.");
 
             WriteMessage("System", string.Join("\n", lines), MessageKind.System);
