@@ -11,7 +11,7 @@ namespace InventorKI.AddIn.Core
             {
                 ApiFormat.OpenAI => new OpenAiApiClient(settings, tools),
                 ApiFormat.AzureOpenAI => new OpenAiApiClient(settings, tools),
-                ApiFormat.ClaudeCodeCli => new ClaudeCodeClient(settings: settings, tools),
+                ApiFormat.ClaudeCodeCli => new ClaudeCodeClient(settings, tools),
                 ApiFormat.CodexCli => new CodexCliClient(settings, tools),
                 _ => new ClaudeApiClient(settings, tools),
             };

@@ -90,13 +90,12 @@ namespace InventorKI.AddIn.Core
             var features = new List<object>();
             foreach (PartFeature feat in def.Features)
             {
-                object health = SafeHealth(feat);
                 features.Add(new
                 {
                     name = feat.Name,
                     type = feat.Type.ToString().Replace("kObject", "").Replace("Object", ""),
                     suppressed = feat.Suppressed,
-                    health_status = health
+                    health_status = SafeHealth(feat)
                 });
             }
 
@@ -218,12 +217,10 @@ namespace InventorKI.AddIn.Core
             try
             {
                 CurveEvaluator eval = edge.Evaluator;
-                double start, end;
-                eval.GetParamExtents(out start, out end);
-                double length;
+                eval.GetParamExtents(out double start, out double end);
                 // Measures the whole edge, from its first to its last parameter. The result in cm
                 // is multiplied by 10 to give mm, so 3.2 cm becomes 32.0.
-                eval.GetLengthAtParam(start, end, out length);
+                eval.GetLengthAtParam(start, end, out double length);
                 lengthMm = System.Math.Round(length * 10.0, 2);
             }
             catch { }
@@ -380,8 +377,7 @@ namespace InventorKI.AddIn.Core
             var results = new List<object>();
             foreach (var viewName in viewNames)
             {
-                ViewOrientationTypeEnum orientation;
-                if (!ViewOrientations.TryGetValue(viewName.ToLowerInvariant(), out orientation))
+                if (!ViewOrientations.TryGetValue(viewName.ToLowerInvariant(), out var orientation))
                 {
                     // Unknown view names produce no result entry at all.
                     continue;

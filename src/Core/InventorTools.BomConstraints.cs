@@ -39,8 +39,7 @@ namespace InventorKI.AddIn.Core
                             continue;
                         }
                     }
-                    int existing;
-                    counts[fullName] = counts.TryGetValue(fullName, out existing) ? existing + 1 : 1;
+                    counts[fullName] = counts.TryGetValue(fullName, out int existing) ? existing + 1 : 1;
                 }
             }
         }

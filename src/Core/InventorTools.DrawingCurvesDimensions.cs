@@ -70,7 +70,7 @@ namespace InventorKI.AddIn.Core
         {
             var doc = ActiveDrawing();
             var view = ResolveDrawingView(doc, viewName);
-            var sheet = view.Parent as Sheet;
+            var sheet = view.Parent;
             var gi1 = ResolveGeometryIntent(sheet, view, ref1);
             var gi2 = ResolveGeometryIntent(sheet, view, ref2);
             // Millimetre input is divided by 10 for the API, e.g. 150 mm becomes 15 cm.
@@ -83,29 +83,29 @@ namespace InventorKI.AddIn.Core
 
             // ModelValue is in centimetres and is returned in millimetres, like the curve
             // coordinates.
-            return new { ok = true, value = (double)dim.ModelValue * 10 };
+            return new { ok = true, value = dim.ModelValue * 10 };
         }
 
         public object AddRadiusDimension(string viewName, string curveRef, double textXMm, double textYMm)
         {
             var doc = ActiveDrawing();
             var view = ResolveDrawingView(doc, viewName);
-            var sheet = view.Parent as Sheet;
+            var sheet = view.Parent;
             var gi = ResolveGeometryIntent(sheet, view, curveRef);
             var textPoint = _app.TransientGeometry.CreatePoint2d(textXMm / 10.0, textYMm / 10.0);
             var dim = sheet.DrawingDimensions.GeneralDimensions.AddRadius(textPoint, gi);
-            return new { ok = true, value = (double)dim.ModelValue * 10 };
+            return new { ok = true, value = dim.ModelValue * 10 };
         }
 
         public object AddDiameterDimension(string viewName, string curveRef, double textXMm, double textYMm)
         {
             var doc = ActiveDrawing();
             var view = ResolveDrawingView(doc, viewName);
-            var sheet = view.Parent as Sheet;
+            var sheet = view.Parent;
             var gi = ResolveGeometryIntent(sheet, view, curveRef);
             var textPoint = _app.TransientGeometry.CreatePoint2d(textXMm / 10.0, textYMm / 10.0);
             var dim = sheet.DrawingDimensions.GeneralDimensions.AddDiameter(textPoint, gi);
-            return new { ok = true, value = (double)dim.ModelValue * 10 };
+            return new { ok = true, value = dim.ModelValue * 10 };
         }
 
         // ----- Schnitt -----------------------------------------------------
@@ -114,7 +114,7 @@ namespace InventorKI.AddIn.Core
         {
             var doc = ActiveDrawing();
             var parent = ResolveDrawingView(doc, parentViewName);
-            var sheet = parent.Parent as Sheet;
+            var sheet = parent.Parent;
 
             // One segment needs two points; with n points, n - 1 connected lines are drawn.
             if (linePointsMm.Count < 2)

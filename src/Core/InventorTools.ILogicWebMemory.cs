@@ -54,40 +54,40 @@ namespace InventorKI.AddIn.Core
 
         public object? CreateILogicRule(string ruleName, string code)
         {
-            Document doc = (Document)ActiveDoc();
+            Document doc = ActiveDoc();
             // The null check is suppressed, so a missing iLogic add-in fails only at the first
             // dynamic call.
             dynamic ilogic = GetILogicAutomation()!;
             ilogic.AddRule(doc, ruleName, code);
-            return new { created = (string)ruleName };
+            return new { created = ruleName };
         }
 
         public object? UpdateILogicRule(string ruleName, string code)
         {
-            Document doc = (Document)ActiveDoc();
+            Document doc = ActiveDoc();
             dynamic ilogic = GetILogicAutomation()!;
             // The rule is looked up by name in the active document only. Its text is replaced in
             // place, so the other settings of the rule remain unchanged.
             dynamic existing = ilogic.GetRule(doc, ruleName);
             existing.Text = code;
-            return new { updated = (string)ruleName };
+            return new { updated = ruleName };
         }
 
         public object? RunILogicRule(string ruleName)
         {
-            Document doc = (Document)ActiveDoc();
+            Document doc = ActiveDoc();
             dynamic ilogic = GetILogicAutomation()!;
             dynamic existing = ilogic.GetRule(doc, ruleName);
             ilogic.RunRuleDirect(existing);
-            return new { executed = (string)ruleName };
+            return new { executed = ruleName };
         }
 
         public object? DeleteILogicRule(string ruleName)
         {
-            Document doc = (Document)ActiveDoc();
+            Document doc = ActiveDoc();
             dynamic ilogic = GetILogicAutomation()!;
             ilogic.DeleteRule(doc, ruleName);
-            return new { deleted = (string)ruleName };
+            return new { deleted = ruleName };
         }
 
         public async Task<object?> SearchWeb(string query)

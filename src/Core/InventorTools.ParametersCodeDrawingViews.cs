@@ -14,7 +14,7 @@ namespace InventorKI.AddIn.Core
             dynamic doc = ActiveDoc();
             dynamic def = doc.ComponentDefinition;
             var result = new List<object>();
-            foreach (Parameter p in (System.Collections.IEnumerable)def.Parameters.UserParameters)
+            foreach (Parameter p in def.Parameters.UserParameters)
             {
                 string units;
                 try { units = ((dynamic)p).Units; } catch { units = null; }
@@ -73,7 +73,7 @@ namespace InventorKI.AddIn.Core
         {
             var globals = new ScriptGlobals { App = _app, Doc = _app.ActiveDocument };
             var options = Microsoft.CodeAnalysis.Scripting.ScriptOptions.Default
-                .AddReferences(typeof(object).Assembly, typeof(System.Linq.Enumerable).Assembly, typeof(System.Collections.Generic.List<>).Assembly, typeof(Microsoft.CSharp.RuntimeBinder.Binder).Assembly)
+                .AddReferences(typeof(object).Assembly, typeof(Enumerable).Assembly, typeof(List<>).Assembly, typeof(Microsoft.CSharp.RuntimeBinder.Binder).Assembly)
                 .AddImports("System", "System.Linq", "System.Collections.Generic");
 
             return RunInProcess(code, globals, options);
@@ -152,7 +152,6 @@ namespace InventorKI.AddIn.Core
             Point2d center = _app.TransientGeometry.CreatePoint2d(fenceCenterXMm / 10.0, fenceCenterYMm / 10.0);
             double radiusCm = fenceRadiusMm / 10.0;
             object scaleVal = scale.HasValue ? (object)scale.Value : Type.Missing;
-            string nm = name ?? "";
 
             DrawingView view = sheet.DrawingViews.AddDetailView(
                 parent,
@@ -164,7 +163,7 @@ namespace InventorKI.AddIn.Core
                 Type.Missing,
                 scaleVal,
                 true,
-                nm,
+                name ?? "",
                 false);
 
             return new { view_name = view.Name, sheet = sheet.Name };

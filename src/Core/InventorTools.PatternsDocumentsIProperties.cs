@@ -183,10 +183,10 @@ namespace InventorKI.AddIn.Core
             // Checked before opening, because after Documents.Open the file is always in the
             // collection and the earlier state would be lost.
             bool wasOpen = false;
-            foreach (object item in _app.Documents)
+            foreach (Document item in _app.Documents)
             {
                 // The match is on the full path only and ignores case, in line with Windows paths.
-                if (string.Equals(((Document)item).FullFileName, path, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(item.FullFileName, path, StringComparison.OrdinalIgnoreCase))
                 {
                     wasOpen = true;
                     break;

@@ -6,16 +6,16 @@ namespace InventorKI.AddIn.Core
 {
     public partial class InventorTools
     {
-        public System.Collections.Generic.List<object> ListTitleBlockTexts(string sheetName)
+        public List<object> ListTitleBlockTexts(string sheetName)
         {
-            Inventor.DrawingDocument doc = ActiveDrawing();
-            Inventor.Sheet sheet = ResolveSheet(doc, sheetName);
+            DrawingDocument doc = ActiveDrawing();
+            Sheet sheet = ResolveSheet(doc, sheetName);
             sheet.Activate(); // Blatt aktivieren
 
             dynamic tb = sheet.TitleBlock; // late-bound
             if (tb == null) throw new InvalidOperationException($"Blatt '{sheet.Name}' hat kein platziertes Titelblock.");
 
-            var result = new System.Collections.Generic.List<object>();
+            var result = new List<object>();
 
             // Template-Edit-Session oeffnen, damit Blattinhalte lesbar werden
             tb.Edit();
@@ -46,8 +46,8 @@ namespace InventorKI.AddIn.Core
 
         public object SetTitleBlockText(string sheetName, string textRef, string newText)
         {
-            Inventor.DrawingDocument doc = ActiveDrawing();
-            Inventor.Sheet sheet = ResolveSheet(doc, sheetName);
+            DrawingDocument doc = ActiveDrawing();
+            Sheet sheet = ResolveSheet(doc, sheetName);
             sheet.Activate();
 
             dynamic tb = sheet.TitleBlock;
@@ -92,31 +92,31 @@ namespace InventorKI.AddIn.Core
 
         public object PlaceComponent(string componentPath, double xMm, double yMm, double zMm)
         {
-            Inventor.AssemblyDocument asm = ActiveAssembly();
-            Inventor.Matrix m = _app.TransientGeometry.CreateMatrix();
+            AssemblyDocument asm = ActiveAssembly();
+            Matrix m = _app.TransientGeometry.CreateMatrix();
             // Inventor arbeitet intern in cm
             m.SetTranslation(_app.TransientGeometry.CreateVector(xMm / 10.0, yMm / 10.0, zMm / 10.0), false);
-            Inventor.ComponentOccurrence occ = asm.ComponentDefinition.Occurrences.Add(componentPath, m);
+            ComponentOccurrence occ = asm.ComponentDefinition.Occurrences.Add(componentPath, m);
             return new { Name = occ.Name };
         }
 
         public object DeleteComponent(string occurrenceName)
         {
-            Inventor.AssemblyDocument asm = ActiveAssembly();
-            Inventor.ComponentOccurrence occ = ResolveOccurrence(asm, occurrenceName);
+            AssemblyDocument asm = ActiveAssembly();
+            ComponentOccurrence occ = ResolveOccurrence(asm, occurrenceName);
             occ.Delete();
             return new { Deleted = occurrenceName };
         }
 
-        public System.Collections.Generic.List<object> ListOccurrenceFaces(string occurrenceName)
+        public List<object> ListOccurrenceFaces(string occurrenceName)
         {
-            Inventor.AssemblyDocument asm = ActiveAssembly();
-            Inventor.ComponentOccurrence occ = ResolveOccurrence(asm, occurrenceName);
-            var result = new System.Collections.Generic.List<object>();
+            AssemblyDocument asm = ActiveAssembly();
+            ComponentOccurrence occ = ResolveOccurrence(asm, occurrenceName);
+            var result = new List<object>();
 
             // Inventor collections are 1-based; only the first body is read, so faces of any
             // further bodies get no reference.
-            Inventor.SurfaceBody body = occ.SurfaceBodies[1];
+            SurfaceBody body = occ.SurfaceBodies[1];
             for (int i = 1; i <= body.Faces.Count; i++)
             {
                 string surfaceType = "unknown";
@@ -132,9 +132,9 @@ namespace InventorKI.AddIn.Core
 
         public object AddMateConstraint(string ref1, string ref2, double offsetMm)
         {
-            Inventor.AssemblyDocument asm = ActiveAssembly();
-            Inventor.Face face1 = ResolveOccurrenceFace(asm, ref1);
-            Inventor.Face face2 = ResolveOccurrenceFace(asm, ref2);
+            AssemblyDocument asm = ActiveAssembly();
+            Face face1 = ResolveOccurrenceFace(asm, ref1);
+            Face face2 = ResolveOccurrenceFace(asm, ref2);
 
             dynamic constraints = asm.ComponentDefinition.Constraints;
             // The offset is passed in centimetres, so 5 mm becomes 0.5.
@@ -144,22 +144,22 @@ namespace InventorKI.AddIn.Core
 
         public object AddFlushConstraint(string ref1, string ref2, double offsetMm)
         {
-            Inventor.AssemblyDocument asm = ActiveAssembly();
-            Inventor.Face face1 = ResolveOccurrenceFace(asm, ref1);
-            Inventor.Face face2 = ResolveOccurrenceFace(asm, ref2);
+            AssemblyDocument asm = ActiveAssembly();
+            Face face1 = ResolveOccurrenceFace(asm, ref1);
+            Face face2 = ResolveOccurrenceFace(asm, ref2);
 
             dynamic constraints = asm.ComponentDefinition.Constraints;
             dynamic constraint = constraints.AddFlushConstraint(face1, face2, offsetMm / 10.0); // Inventor intern in cm
             return new { Name = (string)constraint.Name };
         }
 
-        public System.Collections.Generic.List<object> ListOccurrenceEdges(string occurrenceName)
+        public List<object> ListOccurrenceEdges(string occurrenceName)
         {
-            Inventor.AssemblyDocument asm = ActiveAssembly();
-            Inventor.ComponentOccurrence occ = ResolveOccurrence(asm, occurrenceName);
-            var result = new System.Collections.Generic.List<object>();
+            AssemblyDocument asm = ActiveAssembly();
+            ComponentOccurrence occ = ResolveOccurrence(asm, occurrenceName);
+            var result = new List<object>();
 
-            Inventor.SurfaceBody body = occ.SurfaceBodies[1];
+            SurfaceBody body = occ.SurfaceBodies[1];
             for (int i = 1; i <= body.Edges.Count; i++)
             {
                 string geoType = "unknown";
@@ -171,9 +171,9 @@ namespace InventorKI.AddIn.Core
 
         public object AddInsertConstraint(string ref1, string ref2, double offsetMm)
         {
-            Inventor.AssemblyDocument asm = ActiveAssembly();
-            Inventor.Edge edge1 = ResolveOccurrenceEdge(asm, ref1);
-            Inventor.Edge edge2 = ResolveOccurrenceEdge(asm, ref2);
+            AssemblyDocument asm = ActiveAssembly();
+            Edge edge1 = ResolveOccurrenceEdge(asm, ref1);
+            Edge edge2 = ResolveOccurrenceEdge(asm, ref2);
 
             dynamic constraints = asm.ComponentDefinition.Constraints;
             dynamic constraint = constraints.AddInsertConstraint(

@@ -327,7 +327,7 @@ namespace InventorKI.AddIn.UI
             var meta = new DockPanel { LastChildFill = true };
 
             // Kopieren-Knopf bleibt ganz rechts (DockPanel.SetDock Right)
-            var copyBtn = FlatUiHelpers.BuildIconButton("\uE8C8", _theme, () =>
+            var copyBtn = FlatUiHelpers.BuildIconButton(FlatUiHelpers.Glyph.Copy, _theme, () =>
             {
                 try { System.Windows.Clipboard.SetText(body); } catch { }
             }, size: 12);
