@@ -99,7 +99,12 @@ namespace InventorKI.Tests
         {
             private readonly BlockingCollection<(SendOrPostCallback Callback, object State)> _queue = new();
 
-            public override void Post(SendOrPostCallback d, object state) => _queue.Add((d, state));
+            // A post that arrives after the thread has finished is dropped: nothing runs on a thread that has ended.
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                try { _queue.Add((d, state)); }
+                catch (InvalidOperationException) when (_queue.IsAddingCompleted) { }
+            }
 
             public static void Run(Func<Task> body)
             {
